@@ -1,0 +1,16 @@
+using System;
+
+namespace NexusPrint
+{
+	static class Start
+	{
+		public static bool IsSenior;
+
+
+		[STAThread]
+		static void Main()
+		{
+			Program.Start();
+		}
+	}
+}
