@@ -184,18 +184,15 @@ def test_job6_offline_start_logs_why_and_opens_the_main_module_from_bin(launcher
 	assert "Serverul de baze de date nu este pornit" in launcher.log()
 
 
-def test_job7_a_dependency_missing_from_bin_is_fetched_by_name(server, launcher):
-	launcher.server("127.0.0.1,%d" % server())
-	launcher.start()
-	window("^NexusPrint$")
-	assert read(launcher.file("bin", "EcrPrintCommon.dll")) == read(COMMON)
-
-
-def test_nd_flag_uses_only_bin(server, launcher):
+def test_job7_a_dependency_missing_from_bin_is_fetched_by_name_unless_nd_is_given(server, launcher):
 	launcher.server("127.0.0.1,%d" % server())
 	launcher.start("/nd")
 	window("^Eroare incarcare aplicatie$")
 	assert not os.path.exists(launcher.file("bin", "EcrPrintCommon.dll"))
+	launcher.stop()
+	launcher.start()
+	window("^NexusPrint$")
+	assert read(launcher.file("bin", "EcrPrintCommon.dll")) == read(COMMON)
 
 
 def test_job8_wrong_probing_path_is_corrected_and_the_launcher_restarts(server, launcher):
