@@ -71,7 +71,7 @@ def read_value(d, pos):
 		size = d[pos + 2]
 		return (int.from_bytes(d[pos + 3:pos + 3 + size], "little", signed=True) if size else None), pos + 3 + size
 	if kind not in (0xE7, 0xA5):
-		raise ValueError("Tipul de parametru 0x%02X nu este suportat" % kind)
+		raise ValueError("Parameter type 0x%02X is not supported." % kind)
 	maxlen, = struct.unpack_from("<H", d, pos + 1)
 	pos += 3 + (5 if kind == 0xE7 else 0)
 	if maxlen == 0xFFFF:
