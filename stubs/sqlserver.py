@@ -87,7 +87,7 @@ def result(cursor):
 	if cursor.description is None:
 		return done(0, cursor.rowcount)
 	kinds = []
-	for i, column in enumerate(cursor.description):
+	for i in range(len(cursor.description)):
 		values = [row[i] for row in rows if row[i] is not None]
 		kinds.append(type(values[0]) if values else str)
 	meta = struct.pack("<H", len(kinds))
@@ -110,7 +110,7 @@ def result(cursor):
 
 class Session(socketserver.BaseRequestHandler):
 	def receive(self):
-		kind, data = None, b""
+		data = b""
 		while True:
 			header = self.read(8)
 			kind, status, size = header[0], header[1], struct.unpack(">H", header[2:4])[0]
