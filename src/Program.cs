@@ -458,6 +458,7 @@ namespace NexusPrint
 						if (sqlDr.HasRows)
 						{
 							Program.ShowMessage("Serverul Nortedor este in curs de actualizare.\r\nAsteptati finalizarea instalarii si incercati din nou...");
+							ReleaseConnection(ref sqlConn);
 						}
 					}
 				}

@@ -143,8 +143,12 @@ def test_job3_without_setari_ini_the_local_named_instance_is_reached(server, lau
 	assert read(launcher.file("bin", "ManageEcrPrint.dll")) == read(MAIN)
 
 
-def test_job4_an_inno_setup_session_is_reported_and_the_start_goes_on(server, launcher):
-	port = server()
+def test_job4_an_inno_setup_session_is_reported_and_the_start_goes_on_with_bin_as_it_is(server, launcher):
+	kept = read(MAIN) + b"\0"
+	with open(launcher.file("bin", "ManageEcrPrint.dll"), "wb") as f:
+		f.write(kept)
+	shutil.copy(COMMON, launcher.file("bin"))
+	port = server([[MAIN, "1.0.0.1", "49"], STORED[1]])
 	setup = subprocess.Popen(["csharp", "-r:System.Data", "-e", 'var c = new System.Data.SqlClient.SqlConnection("Data Source=127.0.0.1,%d;'
 		'User ID=sa;Password=<sa-password>;Application Name=Inno Setup"); c.Open(); System.Console.WriteLine("open"); '
 		'System.Threading.Thread.Sleep(120000);' % port], stdout=subprocess.PIPE, text=True, start_new_session=True)
@@ -156,6 +160,7 @@ def test_job4_an_inno_setup_session_is_reported_and_the_start_goes_on(server, la
 		close_box()
 		window("^NexusPrint$")
 		assert "Serverul Nortedor este in curs de actualizare." in launcher.log()
+		assert read(launcher.file("bin", "ManageEcrPrint.dll")) == kept
 	finally:
 		os.killpg(setup.pid, signal.SIGKILL)
 		setup.wait()
