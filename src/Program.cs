@@ -22,7 +22,7 @@ namespace NexusPrint
 	static class Program
 	{
 		[DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
-		private static extern int GetPrivateProfileString(string str1, string str2, string str3, StringBuilder str4, int l, string str5);
+		private static extern int GetPrivateProfileString(string section, string key, string defaultValue, StringBuilder returnedString, int size, string filePath);
 
 		private static string appPath;
 		private static string saConnectionString;
