@@ -624,9 +624,9 @@ namespace NexusPrint
 			{
 				using (var outFile = File.Create(file))
 				{
-					using (var gZipStream = new DeflateStream(ms, CompressionMode.Decompress))
+					using (var deflateStream = new DeflateStream(ms, CompressionMode.Decompress))
 					{
-						gZipStream.CopyTo(outFile);
+						deflateStream.CopyTo(outFile);
 					}
 				}
 			}
