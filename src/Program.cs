@@ -90,10 +90,10 @@ namespace NexusPrint
 						path = Path.Combine(binPath, assemblyName + ".dll");
 					}
 
-					string[] args1 = Environment.GetCommandLineArgs();
-					if (args1.Length > 1)
+					string[] commandLineArgs = Environment.GetCommandLineArgs();
+					if (commandLineArgs.Length > 1)
 					{
-						if (args1[1] == "/nd" || args1[1] == "-nd") 
+						if (commandLineArgs[1] == "/nd" || commandLineArgs[1] == "-nd") 
 						{
 							return File.Exists(path) ? Assembly.LoadFrom(path) : null;
 						}
