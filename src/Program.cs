@@ -337,7 +337,7 @@ namespace NexusPrint
 					{
 						while (dataReader.Read())
 						{
-							streamOut = new byte[dataReader.GetBytes(0, 0L, (byte[])null, 0, 0)];
+							streamOut = new byte[dataReader.GetBytes(0, 0L, null, 0, 0)];
 							dataReader.GetBytes(0, 0L, streamOut, 0, streamOut.Length);
 						}
 					}
