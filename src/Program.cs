@@ -270,8 +270,7 @@ namespace NexusPrint
 						string moduleExt = sqlDr["ext"].ToString().Trim();
 						string moduleFile = binPath + "\\" + moduleName + "." + moduleExt;
 
-						string
-							assemblyVersion = null;
+						string assemblyVersion = null;
 
 						if (IsAssemblyFile(moduleFile))
 						{
